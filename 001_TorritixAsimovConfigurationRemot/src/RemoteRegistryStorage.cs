@@ -115,7 +115,7 @@ namespace Torritix.Asimov.Configuration.RemoteStorage
                         int n = encapsulatedValues.Length;
                         string[] keys = new string[n];
                         object[] values = new object[n];
-                        RegistryValueKind[] valueTypes = new RegistryValueKind[n];
+                        Configuration.Storage.RegistryStorageBase.LocalRegistryValueKind[] valueTypes = new Configuration.Storage.RegistryStorageBase.LocalRegistryValueKind[n];
                         for (int i = 0; i < n; i++)
                         {
                             keys[i] = encapsulatedValues[i].CompositePath;
