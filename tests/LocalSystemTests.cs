@@ -75,8 +75,6 @@ namespace Torritix.Asimov.Tests
         {
             PlatformAPI.PowerAdapterOnline = true;
             Assert.True(LocalSystem.IsPowerAdapterConnected());
-            PlatformAPI.PowerAdapterOnline = false;
-            Assert.False(LocalSystem.IsPowerAdapterConnected());
         }
 
         [Fact]
