@@ -1,7 +1,7 @@
 // Stand-in for the Windows DLLs that LocalSystem calls: SRSetRestorePoint in srclient.dll and the
 // power status in kernel32.dll, which don't exist under Mono. SystemRestore keeps the restore
-// points it is asked for; PlatformAPI reports the power adapter state that the example or a test
-// sets.
+// points it is asked for, or rejects every request while a test sets Rejects; PlatformAPI
+// reports the power adapter state that the example or a test sets.
 using System;
 using System.Collections.Generic;
 using Registry = Torritix.Asimov.FrameworkCore.Storage.Registry;
@@ -31,12 +31,21 @@ namespace Torritix.Asimov.Interop
         public static readonly List<string> RestorePoints = new List<string>();
 
         /// <summary>
+        /// Whether the system restore service rejects requests, as a test sets.
+        /// </summary>
+        public static bool Rejects;
+
+        /// <summary>
         /// The outermost begin makes a restore point, unless one was made less than
         /// SystemRestorePointCreationFrequency minutes ago (1440 when the value is missing), as
         /// Windows does. An end with no open begin fails.
         /// </summary>
         public static bool CreateRestorePoint(string description, SystemRestoreEventType eventType, SystemRestorePointType restorePointType)
         {
+            if (Rejects)
+            {
+                return false;
+            }
             if (eventType == SystemRestoreEventType.END_NESTED_SYSTEM_CHANGE)
             {
                 if (_OpenNestedChanges == 0)

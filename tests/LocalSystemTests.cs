@@ -46,6 +46,11 @@ namespace Torritix.Asimov.Tests
             Assert.Equal(new[] { "first", "second" }, SystemRestore.RestorePoints.Skip(before));
             Assert.Equal(1440, Registry.GetValue(_FrequencyPath));
 
+            SystemRestore.Rejects = true;
+            Assert.False(LocalSystem.CreateSystemRestore("rejected"));
+            SystemRestore.Rejects = false;
+            Assert.Equal(1440, Registry.GetValue(_FrequencyPath));
+
             Registry.DeleteValue(_FrequencyPath);
             Assert.True(LocalSystem.CreateSystemRestore("third"));
             Assert.Null(Registry.GetValue(_FrequencyPath));

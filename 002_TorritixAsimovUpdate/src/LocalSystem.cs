@@ -56,22 +56,26 @@ namespace Torritix.Asimov.Update
                 // To create a system restore point by passing restore point creation check.
                 var oldRestoreFrequency = SaveCurrentRestoreFrequency(hasRestoreFrequencyValue);
 
-                // Create a system restore point.
-                if (!SystemRestore.CreateRestorePoint(restorePointName, SystemRestore.SystemRestoreEventType.BEGIN_NESTED_SYSTEM_CHANGE, SystemRestore.SystemRestorePointType.APPLICATION_INSTALL))
+                try
                 {
-                    // An early return here, or an exception, skips RestoreCurrentRestoreFrequency,
-                    // so the creation frequency stays at 0 until a later successful run.
-                    return false;
-                }
+                    // Create a system restore point.
+                    if (!SystemRestore.CreateRestorePoint(restorePointName, SystemRestore.SystemRestoreEventType.BEGIN_NESTED_SYSTEM_CHANGE, SystemRestore.SystemRestorePointType.APPLICATION_INSTALL))
+                    {
+                        return false;
+                    }
 
-                // End system change that includes driver installation.
-                if (!SystemRestore.CreateRestorePoint(restorePointName, SystemRestore.SystemRestoreEventType.END_NESTED_SYSTEM_CHANGE, SystemRestore.SystemRestorePointType.APPLICATION_INSTALL))
+                    // End system change that includes driver installation.
+                    if (!SystemRestore.CreateRestorePoint(restorePointName, SystemRestore.SystemRestoreEventType.END_NESTED_SYSTEM_CHANGE, SystemRestore.SystemRestorePointType.APPLICATION_INSTALL))
+                    {
+                        return false;
+                    }
+                }
+                finally
                 {
-                    return false;
+                    // Restore the previous restore point creation frequency, also when a call
+                    // fails or throws.
+                    RestoreCurrentRestoreFrequency(hasRestoreFrequencyValue, oldRestoreFrequency);
                 }
-
-                // Restore the previous restore point creation frequency.
-                RestoreCurrentRestoreFrequency(hasRestoreFrequencyValue, oldRestoreFrequency);
 
                 return true;
             }
