@@ -147,15 +147,12 @@ namespace Torritix.Asimov.Update
         /// </summary>
         public static bool IsServer()
         {
-            var serverRegex = Regex.IsMatch(SystemModel(), @"poweredge", RegexOptions.IgnoreCase);
-            return serverRegex;
+            return Regex.IsMatch(SystemModel(), @"poweredge", RegexOptions.IgnoreCase);
         }
 
         public static bool IsPowerAdapterConnected()
         {
-            var isConnected = false;
-
-            isConnected = PlatformAPI.IsSystemPluggedIn();
+            var isConnected = PlatformAPI.IsSystemPluggedIn();
 
             _Logger.Info(isConnected ? @"Power Adapter Status [Online]" : @"Power Adapter Status [Offline or Unknown]");
 
@@ -169,7 +166,7 @@ namespace Torritix.Asimov.Update
         /// </summary>
         public static bool IsBitLockerEnabledOnAnyVolume()
         {
-            var returnBool = false;
+            var isBitLockerEnabled = false;
             var volumeCollection = EncryptableVolume.GetInstances().Cast<EncryptableVolume>();
             foreach (var localvolume in volumeCollection)
             {
@@ -177,13 +174,12 @@ namespace Torritix.Asimov.Update
                 localvolume.GetProtectionStatus(out protectionStatus);
                 if (protectionStatus == 1 || protectionStatus == 2)
                 {
-                    returnBool = true;
+                    isBitLockerEnabled = true;
                     break;
                 }
             }
-            var msg = returnBool ? "BitLocker is Enabled on at least one drive" : "BitLocker is Disabled";
-            _Logger.Info(msg);
-            return returnBool;
+            _Logger.Info(isBitLockerEnabled ? "BitLocker is Enabled on at least one drive" : "BitLocker is Disabled");
+            return isBitLockerEnabled;
         }
 
         /// <summary>
@@ -432,13 +428,11 @@ namespace Torritix.Asimov.Update
 
                 if (SuspendBitLockerOnOSVolume(out var _))
                 {
-                    var msg = "Bitlocker protection suspended, will get re-enabled after reboot";
-                    _Logger.Info(msg);
+                    _Logger.Info("Bitlocker protection suspended, will get re-enabled after reboot");
                     return true;
                 }
 
-                var errMsg = "Unable to suspend BitLocker protection";
-                _Logger.Info(errMsg);
+                _Logger.Info("Unable to suspend BitLocker protection");
                 return false;
             }
             catch (Exception e)
